@@ -105,7 +105,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
         _store = new AtomicJsonStore<ServicePersistentState>(paths.StateFile);
         _connectionLog = new RotatingLog(paths.Logs, "Connection");
         _recoveryLog = new RotatingLog(paths.Logs, "Recovery");
-        _queryLog = new RotatingLog(paths.Logs, "Queries", 2_000_000, 4, persistentHandle: true);
+        _queryLog = new RotatingLog(paths.Logs, Path.GetFileName(paths.QueryLog), 2_000_000, 4, persistentHandle: true);
         // The loop ends when DisposeAsync completes the writer.
         _queryWriter = Task.Run(async () =>
         {
@@ -208,7 +208,8 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
                     return await ReleaseSharedAccessAsync(ct);
                 case "clearlog":
                     while (_queries.TryDequeue(out _)) { }
-                    if (File.Exists(_paths.QueryLog)) await File.WriteAllTextAsync(_paths.QueryLog, string.Empty, ct);
+                    // The query log may hold the file open, so it is emptied with sharing that allows that.
+                    if (File.Exists(_paths.QueryLog)) new FileStream(_paths.QueryLog, FileMode.Truncate, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete).Dispose();
                     return StatusResponse();
                 case "status":
                     return StatusResponse();
@@ -293,7 +294,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
                 _persistent.WasConnected = false;
                 await _store.SaveAsync(_persistent, ct);
             }
-            SetStatus(ConnectionState.Validating, "Проверка DNS");
+            SetStatus(ConnectionState.Checking, "Проверка DNS");
 
             var activeVpn = await _adapters.FindActiveVpnAsync(ct);
             if (!string.IsNullOrWhiteSpace(activeVpn))
@@ -404,7 +405,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
             // verification.
             _persistent.WasConnected = false;
             await _store.SaveAsync(_persistent, ct);
-            SetStatus(ConnectionState.AssigningDns, "Подключение", upstream);
+            SetStatus(ConnectionState.Connecting, "Подключение", upstream);
             if (activeAdapters.Count > 0)
             {
                 // Set before the call, so a failure partway through assigning DNS still makes the
@@ -464,7 +465,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
                 SetDegraded(activeAdapters.Count == 0
                     ? "Нет сети — ожидаем восстановления"
                     : "Контрольный ответ пока не получен",
-                    DnsHealthState.Timeout);
+                    DnsHealthState.Degraded);
             }
             else
             {
@@ -545,7 +546,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
             await _store.SaveAsync(_persistent, ct);
             if (_persistent.AdapterSnapshots.Count > 0)
             {
-                SetStatus(ConnectionState.Restoring, "Восстановление системного DNS");
+                SetStatus(ConnectionState.RestoringDns, "Восстановление системного DNS");
                 await RestoreSavedDnsAsync(ct);
             }
             // The proxy stops only after adapters are restored, so no adapter is left pointing at
@@ -592,7 +593,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
     {
         await _recoveryLog.WriteAsync("Компьютер вышел из режима сна");
         if (!_persistent.Settings.RestoreAfterSleep || !_persistent.WasConnectedBeforeSleep) return;
-        SetStatus(ConnectionState.Resuming, "Восстановление подключения после сна");
+        SetStatus(ConnectionState.RecoveringAfterSleep, "Восстановление подключения после сна");
         // Waits of 1, 2, 4 and 8 s before the attempts, about 15 s in all, before falling back to
         // the original DNS.
         for (var attempt = 1; attempt <= 4; attempt++)
@@ -620,7 +621,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
             }
             // Set directly rather than through SetStatus, so upstream, latency and query count
             // stay visible.
-            _status = _status with { State = ConnectionState.Recovering, StatusText = "Сеть изменилась. Проверяем подключение" };
+            _status = _status with { State = ConnectionState.Reconnecting, StatusText = "Сеть изменилась. Проверяем подключение" };
             if (!await RecoverExistingAsync(notify: false, ct))
             {
                 DiagnosticWriter.Current?.Incident("network_changed", "Не удалось восстановить подключение после смены сети");
@@ -660,7 +661,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
         if (!_persistent.WasConnected)
         {
             // Retry the last upstream only after Windows actually reports a live network.
-            if (_status.State is ConnectionState.Error or ConnectionState.Fallback &&
+            if (_status.State is ConnectionState.Error or ConnectionState.SystemDns &&
                 NetworkInterface.GetIsNetworkAvailable())
             {
                 try { await ConnectAsync(_requestedUpstream ?? _persistent.LastUpstream!, ct, recovering: true); }
@@ -669,7 +670,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
             }
             return;
         }
-        // Transitional states such as Validating or Recovering are skipped, so health checks never
+        // Transitional states such as Checking or Reconnecting are skipped, so health checks never
         // run during a connect or recovery.
         if (_status.State != ConnectionState.Connected) return;
 
@@ -705,7 +706,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
 
         // Adapter DNS drifted or the pipe is gone: reassert the managed configuration,
         // and fall back to the network's DNS if the proxy could not be brought back.
-        if (result.Health is DnsHealthState.WindowsDnsMismatch or DnsHealthState.PipeUnavailable)
+        if (result.Health is DnsHealthState.AdapterDnsMismatch or DnsHealthState.LocalProxyUnavailable)
         {
             if (await RecoverExistingAsync(notify: false, ct))
             {
@@ -738,7 +739,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
     /// Degraded keeps State as Connected. Only Health and Error change, so health checks continue
     /// and can clear it.
     /// </summary>
-    void SetDegraded(string error, DnsHealthState health = DnsHealthState.Timeout)
+    void SetDegraded(string error, DnsHealthState health = DnsHealthState.Degraded)
     {
         _status = _status with
         {
@@ -795,26 +796,26 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
     async Task<(DnsHealthState Health, string? Error, long? Latency)> CheckDnsHealthAsync(CancellationToken ct)
     {
         var localDns = _persistent.LocalDnsAddress ?? _proxy.ListenAddress;
-        if (!_proxy.IsRunning) return (DnsHealthState.PipeUnavailable, "Локальный DNS-прокси не запущен", null);
+        if (!_proxy.IsRunning) return (DnsHealthState.LocalProxyUnavailable, "Локальный DNS-прокси не запущен", null);
         if (_persistent.AdapterSnapshots.Count == 0)
-            return (DnsHealthState.WindowsDnsMismatch, "Нет сохранённых DNS-настроек адаптеров", null);
+            return (DnsHealthState.AdapterDnsMismatch, "Нет сохранённых DNS-настроек адаптеров", null);
         // IPv6-enabled adapters are pointed at ::1, so a proxy not listening there cannot serve
         // them.
         if (_persistent.AdapterSnapshots.Any(x => x.RequiresIpv6Dns) && !_proxy.ListensOnIpv6)
-            return (DnsHealthState.PipeUnavailable, "Локальный DNS-прокси не слушает IPv6", null);
+            return (DnsHealthState.LocalProxyUnavailable, "Локальный DNS-прокси не слушает IPv6", null);
         if (!NetworkInterface.GetIsNetworkAvailable())
-            return (DnsHealthState.LinkUnavailable, "Windows не видит активное сетевое подключение", null);
+            return (DnsHealthState.ServerUnavailable, "Windows не видит активное сетевое подключение", null);
 
         try
         {
             var verification = await _adapters.VerifyManagedDnsAsync(
                 _persistent.AdapterSnapshots, localDns, "::1", ct);
             if (!verification.Success)
-                return (DnsHealthState.WindowsDnsMismatch, verification.Error, null);
+                return (DnsHealthState.AdapterDnsMismatch, verification.Error, null);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return (DnsHealthState.WindowsDnsMismatch, "Не удалось проверить DNS Windows: " + DiagnosticPrivacy.Clean(ex.Message), null);
+            return (DnsHealthState.AdapterDnsMismatch, "Не удалось проверить DNS Windows: " + DiagnosticPrivacy.Clean(ex.Message), null);
         }
 
         long latency;
@@ -831,7 +832,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            return (DnsHealthState.LinkUnavailable, "Контрольный запрос к серверу ZentaFen не прошёл: " + DiagnosticPrivacy.Clean(ex.Message), null);
+            return (DnsHealthState.ServerUnavailable, "Контрольный запрос к серверу ZentaFen не прошёл: " + DiagnosticPrivacy.Clean(ex.Message), null);
         }
 
         try
@@ -842,7 +843,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
         catch (Exception ex)
         {
             // The proxy path answered, so its latency is still returned with this failure.
-            return (DnsHealthState.LocalResolverUnavailable,
+            return (DnsHealthState.SystemResolverUnavailable,
                 "Прокси отвечает, но системный DNS Windows не подтвердил ответ: " + DiagnosticPrivacy.Clean(ex.Message),
                 latency);
         }
@@ -998,10 +999,10 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
             ConnectionFlusher.EnableDoHBlock();
             ConnectionFlusher.FlushDnsAndCaches();
             var now = _time.GetUtcNow();
-            // NotificationShown is set only for resume recovery and only when the user asked for
+            // NotifyRestoreSucceeded is set only for resume recovery and only when the user asked for
             // restore notifications.
             _status = new ServiceStatus(ConnectionState.Connected, "DNS ZentaFen работает", upstream.MaskedDisplay, upstream.Protocol, probeLatency, _status.QueryCount, now,
-                NotificationShown: notify && _persistent.Settings.NotifyAfterRestore)
+                NotifyRestoreSucceeded: notify && _persistent.Settings.NotifyAfterRestore)
             {
                 Health = DnsHealthState.Healthy,
                 LastHealthCheck = now,
@@ -1181,7 +1182,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
     /// <summary>
     /// Failures in the restore steps are reported through the RestoreFailed status rather than
     /// thrown. _wantConnection is left unchanged, so the health monitor can reconnect from
-    /// Fallback.
+    /// SystemDns.
     /// </summary>
     async Task RestoreOriginalAfterFailureAsync(CancellationToken ct, bool gateHeld = false)
     {
@@ -1219,7 +1220,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
                 BrowserDohPolicyManager.RemovePolicies();
                 ConnectionFlusher.EnsureLegacyDoHBlockRemovedInBackground();
                 ConnectionFlusher.FlushDnsAndCaches();
-                _status = new ServiceStatus(ConnectionState.Fallback, resetToDhcp ? "DNS сброшен на автоматический (DHCP)" : "Используется DNS сети", null, null, null, 0, null);
+                _status = new ServiceStatus(ConnectionState.SystemDns, resetToDhcp ? "DNS сброшен на автоматический (DHCP)" : "Используется DNS сети", null, null, null, 0, null);
                 DiagnosticWriter.Current?.Outcome(resetToDhcp
                     ? "Зависший DNS сброшен на автоматический DHCP"
                     : "Исходный DNS восстановлен; используется DNS сети");

@@ -40,7 +40,7 @@ public interface IDnsProxyManager
     /// <param name="address">Optional DNS listen address.</param>
     /// <param name="bootstrap">Optional bootstrap server list.</param>
     Task StartAsync(ParsedUpstream upstream, string? address, IEnumerable<string>? bootstrap, CancellationToken ct,
-        bool useSystemResolver = true, bool listenOnIpv6 = false);
+        bool unlimitedDnsRequestTimeout = true, bool listenForIpv6 = false);
 
     /// <summary>
     /// Tears the spawned proxy down.

@@ -6,7 +6,6 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZentaFen.Core.Security;
 
 namespace ZentaFen.Core;
 

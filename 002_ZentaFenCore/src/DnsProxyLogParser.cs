@@ -2,6 +2,9 @@ using System.Text.RegularExpressions;
 
 namespace ZentaFen.Core;
 
+/// <summary>One observed DNS query; DurationMs is null when the log line carried no duration.</summary>
+public sealed record DnsQueryEntry(long Id, DateTimeOffset Timestamp, string Domain, string Type, bool Success, DnsProtocol Protocol, long? DurationMs, string? Error);
+
 /// <summary>Parser for dnsproxy log lines.</summary>
 public static partial class DnsProxyLogParser {
     /// <summary>Parses a dnsproxy log line without exposing raw queries or response content.</summary>

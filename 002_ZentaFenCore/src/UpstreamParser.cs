@@ -12,6 +12,12 @@ public enum DnsProtocol
     DnsOverHttps
 }
 
+/// <summary>
+/// Normalized is the resolver string handed to the proxy; MaskedDisplay is the host as shown to the
+/// user and in logs.
+/// </summary>
+public sealed record ParsedUpstream(string Original, string Normalized, string Host, int Port, DnsProtocol Protocol, string MaskedDisplay);
+
 public static partial class UpstreamParser
 {
     public static ParsedUpstream Parse(string input)
