@@ -27,3 +27,12 @@ public sealed class BackendResponse
     public string? Address { get; set; }
     public string? ConfigurationSource { get; set; }
 }
+
+public static class BackendPipe
+{
+    /// <summary>
+    /// The service's named pipe. Each connection carries one request: a JSON line of
+    /// BackendRequest in ClientJson.Options, answered by one JSON line of BackendResponse.
+    /// </summary>
+    public const string Name = "ZentaFen.Dns.Backend";
+}
