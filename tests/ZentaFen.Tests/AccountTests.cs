@@ -131,3 +131,33 @@ public class AccountApiTests
         Assert.False(api.HasSession);
     }
 }
+
+public class SecureSessionStoreTests
+{
+    [Fact]
+    public async Task Save_encrypts_load_round_trips_damage_loads_null_and_clear_removes()
+    {
+        using var temp = new TempFolder();
+        var tokens = new SessionTokens("access-plain-q9z", "refresh-plain-q9z", DateTimeOffset.UtcNow.AddHours(1), DateTimeOffset.UtcNow.AddDays(30))
+        {
+            Configuration = new DeviceConfiguration(7, "https://doh.example/dns-query", "dot.example", DateTimeOffset.UtcNow.AddDays(30)),
+            PendingRefreshRequestId = "request-1"
+        };
+
+        await new SecureSessionStore(temp.Path).SaveAsync(tokens);
+        var loaded = await new SecureSessionStore(temp.Path).LoadAsync();
+        var stored = Directory.GetFiles(temp.Path).Select(File.ReadAllBytes).Select(Encoding.UTF8.GetString).ToArray();
+
+        Assert.Equal(tokens, loaded);
+        Assert.DoesNotContain(stored, x => x.Contains("access-plain-q9z") || x.Contains("refresh-plain-q9z") || x.Contains("doh.example"));
+        var file = Directory.GetFiles(temp.Path).Single(x => !x.EndsWith(".key"));
+        var damaged = File.ReadAllBytes(file);
+        damaged[^1] ^= 0xFF;
+        File.WriteAllBytes(file, damaged);
+        Assert.Null(await new SecureSessionStore(temp.Path).LoadAsync());
+        await new SecureSessionStore(temp.Path).SaveAsync(tokens);
+        await new SecureSessionStore(temp.Path).ClearAsync();
+        Assert.Null(await new SecureSessionStore(temp.Path).LoadAsync());
+        Assert.False(File.Exists(file));
+    }
+}
