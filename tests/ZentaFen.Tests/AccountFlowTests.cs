@@ -157,12 +157,6 @@ public class ConnectionStartupTests
 
     static BackendResponse Connected => new() { Success = true, Status = new ServiceStatus(ConnectionState.Connected, "DNS ZentaFen работает") };
 
-    static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
-        Assert.True(condition());
-    }
-
     static Task NeverEnding(TimeSpan _, CancellationToken ct) => Task.Delay(Timeout.Infinite, ct);
 
     [Fact]
@@ -172,7 +166,7 @@ public class ConnectionStartupTests
         await using var startup = new ConnectionStartup(backend, _ => Task.FromResult<ConnectionTarget?>(new("tls://dns.example", "manual")), () => true, NeverEnding);
 
         startup.Start(userInitiated: true);
-        await Until(() => !startup.Status.Pending);
+        await CoordinatorRig.Until(() => !startup.Status.Pending);
 
         var connect = Assert.Single(backend.Sent, x => x.Command == "connect");
         Assert.Equal(("tls://dns.example", "manual"), (connect.Address, connect.ConfigurationSource));
@@ -186,7 +180,7 @@ public class ConnectionStartupTests
         await using var startup = new ConnectionStartup(backend, _ => throw new InvalidOperationException("not resolved"), () => true, NeverEnding);
 
         startup.Start();
-        await Until(() => !startup.Status.Pending);
+        await CoordinatorRig.Until(() => !startup.Status.Pending);
 
         Assert.DoesNotContain(backend.Sent, x => x.Command == "connect");
     }
@@ -198,9 +192,9 @@ public class ConnectionStartupTests
         await using var startup = new ConnectionStartup(backend, _ => Task.FromResult<ConnectionTarget?>(new("tls://dns.example", "account")), () => true, NeverEnding);
 
         startup.Start(userInitiated: true);
-        await Until(() => startup.Status == new StartupStatus(true, "Порт 53 уже занят"));
+        await CoordinatorRig.Until(() => startup.Status == new StartupStatus(true, "Порт 53 уже занят"));
         startup.NotifyNetworkAvailable();
-        await Until(() => !startup.Status.Pending);
+        await CoordinatorRig.Until(() => !startup.Status.Pending);
 
         Assert.Equal(2, backend.Sent.Count(x => x.Command == "connect"));
         Assert.Equal("", startup.Status.Message);
@@ -215,7 +209,7 @@ public class ConnectionStartupTests
         await using var startup = new ConnectionStartup(backend, _ => throw new AccountApiException(code, status), () => true, NeverEnding);
 
         startup.Start(userInitiated: true);
-        await Until(() => !startup.Status.Pending);
+        await CoordinatorRig.Until(() => !startup.Status.Pending);
 
         Assert.Equal(AccountMessages.Explain(code), startup.Status.Message);
         Assert.DoesNotContain(backend.Sent, x => x.Command == "connect");
