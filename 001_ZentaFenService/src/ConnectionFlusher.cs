@@ -99,11 +99,7 @@ public static class ConnectionFlusher
     {
         try
         {
-            var browsers = new HashSet<uint>();
-            foreach (var process in Process.GetProcesses())
-                using (process)
-                    if (BrowserProcesses.Contains(process.ProcessName, StringComparer.OrdinalIgnoreCase))
-                        browsers.Add((uint)process.Id);
+            var browsers = RunningBrowsers(process => (uint)process.Id).ToHashSet();
             if (browsers.Count == 0) return;
             var size = 0;
             // AF_INET and TCP_TABLE_OWNER_PID_CONNECTIONS; the first call only reports the size.
@@ -141,10 +137,7 @@ public static class ConnectionFlusher
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            foreach (var process in Process.GetProcesses())
-                using (process)
-                    if (BrowserProcesses.Contains(process.ProcessName, StringComparer.OrdinalIgnoreCase))
-                        try { if (process.MainModule?.FileName is { } file) paths.Add(file); } catch { }
+            paths.UnionWith(RunningBrowsers(process => process.MainModule?.FileName).OfType<string>());
             foreach (var root in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
                 foreach (var relative in new[] { @"Google\Chrome\Application\chrome.exe", @"Microsoft\Edge\Application\msedge.exe", @"Mozilla Firefox\firefox.exe", @"BraveSoftware\Brave-Browser\Application\brave.exe" })
                     if (root.Length > 0 && File.Exists(Path.Combine(root, relative))) paths.Add(Path.Combine(root, relative));
@@ -153,12 +146,27 @@ public static class ConnectionFlusher
         return paths;
     }
 
+    /// <summary>
+    /// What read gives for each running browser process; a process that cannot be read is skipped.
+    /// </summary>
+    private static List<T> RunningBrowsers<T>(Func<Process, T> read)
+    {
+        var result = new List<T>();
+        foreach (var process in Process.GetProcesses())
+            using (process)
+                try { if (BrowserProcesses.Contains(process.ProcessName, StringComparer.OrdinalIgnoreCase)) result.Add(read(process)); }
+                catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+        return result;
+    }
+
     private static void RunNetsh(params string[] rule)
     {
         try
         {
             var info = new ProcessStartInfo("netsh.exe") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in (string[])["advfirewall", "firewall", .. rule]) info.ArgumentList.Add(argument);
+            info.ArgumentList.Add("advfirewall");
+            info.ArgumentList.Add("firewall");
+            foreach (var argument in rule) info.ArgumentList.Add(argument);
             using var process = Process.Start(info) ?? throw new InvalidOperationException("Не удалось запустить netsh");
             // The output is drained so a full pipe cannot stall netsh; a missing rule on delete is
             // not an error worth recording.
