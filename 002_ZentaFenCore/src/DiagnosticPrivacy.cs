@@ -8,6 +8,7 @@ namespace ZentaFen.Core;
 public static class DiagnosticPrivacy
 {
     private static readonly ConcurrentDictionary<string, byte> Secrets = new();
+    private static readonly byte[] AliasKey = RandomNumberGenerator.GetBytes(32);
 
     public static void RegisterSecret(string? value)
     {
@@ -45,14 +46,15 @@ public static class DiagnosticPrivacy
 
         text = Regex.Replace(text, @"(?i)[a-z]:\\(?:users|documents and settings)\\[^\\\s""]+", m => Alias(m.Value));
         text = Regex.Replace(text, @"(?<![\w.])(?:\d{1,3}\.){3}\d{1,3}(?![\w.])", m => Alias(m.Value));
-        text = Regex.Replace(text, @"(?i)(?<![\w:])(?:[a-f0-9]{0,4}:){2,}[a-f0-9:%]{0,20}", m => Alias(m.Value));
+        text = Regex.Replace(text, @"(?i)(?<![\w:])(?!\d{1,2}:\d{2}:\d{2}(?![\w:]))(?:[a-f0-9]{0,4}:){2,}[a-f0-9:%]{0,20}", m => Alias(m.Value));
         return text;
     }
 
     private static string Alias(string value)
     {
-        // Ten hex digits of SHA-256, so equal inputs always get the same alias.
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)))[..10];
+        // Ten hex digits of HMAC-SHA256 under a key drawn once per process, so equal inputs get the
+        // same alias within a run, and hashing guesses cannot recover the value.
+        var hash = Convert.ToHexString(HMACSHA256.HashData(AliasKey, Encoding.UTF8.GetBytes(value)))[..10];
         return "[p-" + hash + "]";
     }
 }

@@ -90,7 +90,7 @@ public sealed class DiagnosticWriter : IAsyncDisposable {
                 _ = Task.Run(() => { try { IncidentCreated?.Invoke(); } catch { } });
                 // Copies up to 2000 recent events into the incident file. The same events can also
                 // appear in events.jsonl, and readers deduplicate them by RunId and Sequence.
-                foreach (var pre in _recent.TakeLast(2000)) _important.Enqueue(pre with { IncidentId = incident.Id });
+                foreach (var pre in _recent.TakeLast(2000)) _normal.Enqueue(pre with { IncidentId = incident.Id });
             }
             // Lock re-entry is allowed, and because the incident is still capturing, this event is
             // tagged with its id.

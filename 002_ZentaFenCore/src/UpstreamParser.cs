@@ -64,9 +64,9 @@ public static partial class UpstreamParser
         var isIp = IPAddress.TryParse(hostText, out _);
         var protocol2 = isIp ? DnsProtocol.PlainDns : DnsProtocol.DnsOverTls;
         // With no port given, an IP address becomes plain DNS on 53 and a hostname becomes DoT on
-        // 853.
+        // 853. An IP address given port 853 is DoT too.
         var resolvedPort = port2 ?? (isIp ? 53 : 853);
-        if (!isIp && port2 == 853) protocol2 = DnsProtocol.DnsOverTls;
+        if (isIp && port2 == 853) protocol2 = DnsProtocol.DnsOverTls;
         var resolver = protocol2 == DnsProtocol.DnsOverTls ? $"tls://{FormatHost(hostText)}:{resolvedPort}" : $"{FormatHost(hostText)}:{resolvedPort}";
         return new(input.Trim(), resolver, hostText, resolvedPort, protocol2, MaskHost(hostText));
     }

@@ -12,6 +12,7 @@ public class UpstreamParserTests
     [InlineData("dot://dns.example:8853", "tls://dns.example:8853", "dns.example", 8853, DnsProtocol.DnsOverTls)]
     [InlineData("192.0.2.53", "192.0.2.53:53", "192.0.2.53", 53, DnsProtocol.PlainDns)]
     [InlineData("192.0.2.53:5353", "192.0.2.53:5353", "192.0.2.53", 5353, DnsProtocol.PlainDns)]
+    [InlineData("192.0.2.53:853", "tls://192.0.2.53:853", "192.0.2.53", 853, DnsProtocol.DnsOverTls)]
     [InlineData("dns.example", "tls://dns.example:853", "dns.example", 853, DnsProtocol.DnsOverTls)]
     [InlineData("[2001:db8::53]:5353", "[2001:db8::53]:5353", "2001:db8::53", 5353, DnsProtocol.PlainDns)]
     public void Parse_normalizes_each_form(string input, string normalized, string host, int port, DnsProtocol protocol)
@@ -168,5 +169,8 @@ public class DiagnosticPrivacyTests
         Assert.Equal(aliases[0], aliases[1]);
         Assert.NotEqual(aliases[0], aliases[2]);
         Assert.DoesNotContain("192.0.2.7", exported);
+        // The alias is keyed: hashing a guessed address does not give it.
+        var guess = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("192.0.2.7")))[..10];
+        Assert.NotEqual("[p-" + guess + "]", aliases[0]);
     }
 }
