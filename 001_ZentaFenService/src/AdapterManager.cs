@@ -294,7 +294,7 @@ foreach ($adapter in @(Get-NetAdapter -ErrorAction SilentlyContinue | Where-Obje
     })
     if ($badV4.Count -gt 0) {
         try { Set-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv4 -ResetServerAddresses -ErrorAction Stop }
-        catch { netsh interface ipv4 set dnsservers name=$adapter.ifIndex source=dhcp | Out-Null }
+        catch { netsh interface ipv4 set dnsservers name=$($adapter.ifIndex) source=dhcp | Out-Null }
         $reset += ($adapter.Name + ':IPv4')
     }
 
@@ -302,7 +302,7 @@ foreach ($adapter in @(Get-NetAdapter -ErrorAction SilentlyContinue | Where-Obje
     $badV6 = @($v6.ServerAddresses | Where-Object { $_ -eq '::1' -or $_ -eq '0:0:0:0:0:0:0:1' })
     if ($badV6.Count -gt 0) {
         try { Set-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv6 -ResetServerAddresses -ErrorAction Stop }
-        catch { netsh interface ipv6 set dnsservers name=$adapter.ifIndex source=dhcp | Out-Null }
+        catch { netsh interface ipv6 set dnsservers name=$($adapter.ifIndex) source=dhcp | Out-Null }
         $reset += ($adapter.Name + ':IPv6')
     }
 }

@@ -936,7 +936,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
                 }
                 // An OS renewal can normally reuse its adapter ID, but remain robust when it
                 // legitimately creates a separately manageable interface.
-                if (!snapshots.Any(x => !string.IsNullOrWhiteSpace(effective.InterfaceId) &&
+                if (previous is null && !snapshots.Any(x => !string.IsNullOrWhiteSpace(effective.InterfaceId) &&
                                         string.Equals(x.InterfaceId, effective.InterfaceId, StringComparison.OrdinalIgnoreCase)))
                     snapshots.Add(effective);
                 refreshed.Add(effective);
@@ -1114,7 +1114,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
             for (var i = 0; i < 40; i++)
             {
                 owner = await _portCheck(ct);
-                if (!owner.Contains("SharedAccess", StringComparison.OrdinalIgnoreCase))
+                if (owner?.Contains("SharedAccess", StringComparison.OrdinalIgnoreCase) != true)
                 {
                     _status = new ServiceStatus(ConnectionState.Disconnected, "Порт 53 освобождён", null, null, null, 0, null);
                     await _connectionLog.WriteAsync("Службы HNS и SharedAccess временно остановлены для освобождения порта 53");
@@ -1309,7 +1309,11 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
     {
         _queries.Enqueue(entry);
         while (_queries.Count > _persistent.Settings.MaxQueryEntries && _queries.TryDequeue(out _)) { }
-        _status = _status with { QueryCount = _status.QueryCount + 1, LastSuccess = entry.Success ? entry.Timestamp : _status.LastSuccess };
+        // Swapped in only over the status it was made from, so a status that a connect or recovery
+        // sets meanwhile is never overwritten with a stale copy.
+        ServiceStatus seen;
+        do seen = _currentStatus;
+        while (!ReferenceEquals(Interlocked.CompareExchange(ref _currentStatus, seen with { QueryCount = seen.QueryCount + 1, LastSuccess = entry.Success ? entry.Timestamp : seen.LastSuccess }, seen), seen));
         // Query lines are written only when saving is enabled and verbose diagnostics are active.
         if (_persistent.Settings.SaveQueryLog && (DiagnosticWriter.Current?.Verbose ?? false))
             _queryQueue.Writer.TryWrite(entry);

@@ -44,10 +44,11 @@ public static class DnsWatchdog
     /// <summary>
     /// This is a raw string literal, so the braces are not interpolation; {{DNS_RESTORATION}} is
     /// replaced textually in Start. The fallback block reads $restoreErrors, so the inserted body
-    /// must define it. The 250 ms sleep after the parent exits gives a last clean signal time to
-    /// land before the event is checked. The fallback resets only adapters that are up, are not VPN
-    /// or tunnel adapters, and whose DNS is loopback, one of the listed prefixes, the managed
-    /// address, or an address of this machine.
+    /// must define it. The event is opened before the wait, since it is destroyed with the last open
+    /// handle and the parent's closes when it exits. The 250 ms sleep after the parent exits gives
+    /// a last clean signal time to land before the event is checked. The fallback resets only
+    /// adapters that are up, are not VPN or tunnel adapters, and whose DNS is loopback, one of the
+    /// listed prefixes, the managed address, or an address of this machine.
     /// </summary>
     private const string WatchdogScriptTemplate = """
 [CmdletBinding()]
@@ -56,9 +57,10 @@ $ErrorActionPreference = 'SilentlyContinue'
 
 $parent = $null
 try { if ($ParentPid -gt 0) { $parent = [System.Diagnostics.Process]::GetProcessById($ParentPid) } } catch { }
+try { $evt = [System.Threading.EventWaitHandle]::OpenExisting('Local\ZentaFenDns.CleanDisconnect_' + $ParentPid) } catch { }
 if ($parent) { $parent.WaitForExit(); Start-Sleep -Milliseconds 250 }
 $isClean = $false
-try { $evt = [System.Threading.EventWaitHandle]::OpenExisting('Local\ZentaFenDns.CleanDisconnect_' + $ParentPid); if ($evt -and $evt.WaitOne(0)) { $isClean = $true } } catch { }
+try { if ($evt -and $evt.WaitOne(0)) { $isClean = $true } } catch { }
 if ($isClean) { exit 0 }
 
 $statePath = Join-Path $env:ProgramData 'ZentaFen DNS\state\service-state.json'
@@ -75,12 +77,12 @@ if ($snapshots.Count -eq 0 -or $restoreErrors.Count -gt 0) {
         $v4 = Get-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv4 -ErrorAction SilentlyContinue
         if ($v4 -and ($v4.ServerAddresses | Where-Object { $_ -match '^(127\.|10\.255\.255\.|169\.254\.)' -or ($managedDns -and $_ -eq $managedDns) -or ($localIps -contains $_) })) {
             try { Set-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv4 -ResetServerAddresses -ErrorAction Stop }
-            catch { netsh interface ipv4 set dnsservers name=$adapter.ifIndex source=dhcp 2>$null | Out-Null }
+            catch { netsh interface ipv4 set dnsservers name=$($adapter.ifIndex) source=dhcp 2>$null | Out-Null }
         }
         $v6 = Get-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv6 -ErrorAction SilentlyContinue
         if ($v6 -and ($v6.ServerAddresses | Where-Object { $_ -eq '::1' -or $_ -eq '0:0:0:0:0:0:0:1' })) {
             try { Set-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv6 -ResetServerAddresses -ErrorAction Stop }
-            catch { netsh interface ipv6 set dnsservers name=$adapter.ifIndex source=dhcp 2>$null | Out-Null }
+            catch { netsh interface ipv6 set dnsservers name=$($adapter.ifIndex) source=dhcp 2>$null | Out-Null }
         }
     }
     Clear-DnsClientCache -ErrorAction SilentlyContinue
@@ -237,7 +239,8 @@ exit 0
             using (cleanEvent)
             using (parent)
             {
-                var cleanTask = Task.Run(() => cleanEvent?.WaitOne());
+                // Without the event only the parent's exit can end the wait.
+                var cleanTask = cleanEvent is null ? Task.Delay(Timeout.Infinite) : Task.Run(() => cleanEvent.WaitOne());
                 var exitTask = parent.WaitForExitAsync();
                 // Index 0 means the clean-signal task finished first. The event is rechecked
                 // without waiting before trusting it.
@@ -461,12 +464,12 @@ foreach ($adapter in @(Get-NetAdapter -ErrorAction SilentlyContinue | Where-Obje
     $v4 = Get-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv4 -ErrorAction SilentlyContinue
     if ($v4 -and ($v4.ServerAddresses | Where-Object { $_ -match '^(127\.|10\.255\.255\.|169\.254\.)' -or ($localIps -contains $_) })) {
         try { Set-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv4 -ResetServerAddresses -ErrorAction Stop }
-        catch { netsh interface ipv4 set dnsservers name=$adapter.ifIndex source=dhcp 2>$null | Out-Null }
+        catch { netsh interface ipv4 set dnsservers name=$($adapter.ifIndex) source=dhcp 2>$null | Out-Null }
     }
     $v6 = Get-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv6 -ErrorAction SilentlyContinue
     if ($v6 -and ($v6.ServerAddresses | Where-Object { $_ -eq '::1' -or $_ -eq '0:0:0:0:0:0:0:1' })) {
         try { Set-DnsClientServerAddress -InterfaceIndex $adapter.ifIndex -AddressFamily IPv6 -ResetServerAddresses -ErrorAction Stop }
-        catch { netsh interface ipv6 set dnsservers name=$adapter.ifIndex source=dhcp 2>$null | Out-Null }
+        catch { netsh interface ipv6 set dnsservers name=$($adapter.ifIndex) source=dhcp 2>$null | Out-Null }
     }
 }
 Clear-DnsClientCache -ErrorAction SilentlyContinue

@@ -75,8 +75,9 @@ public sealed class ServicePaths
                     .GetManifestResourceStream("ZentaFen.DnsProxy.exe")
                 ?? throw new FileNotFoundException("Встроенный DNS-движок не найден");
             Directory.CreateDirectory(binDir);
-            // The process ID in the temp name keeps two processes from writing the same temp file.
-            var temp = path + ".tmp-" + Environment.ProcessId;
+            // The process ID and a random part in the temp name keep two processes, or two threads
+            // of one, from writing the same temp file.
+            var temp = path + ".tmp-" + Environment.ProcessId + "-" + Guid.NewGuid().ToString("N");
             try
             {
                 using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))

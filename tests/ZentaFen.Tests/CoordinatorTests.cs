@@ -148,12 +148,14 @@ public class CoordinatorConnectionTests
         Assert.Equal((false, 0, 2), (state.WasConnected, state.AdapterSnapshots.Count, state.QueryLogFormatVersion));
     }
 
-    [Fact]
-    public async Task Releaseport_records_the_start_values_and_a_later_disconnect_restores_them()
+    [Theory]
+    [InlineData("")]
+    [InlineData(null)]
+    public async Task Releaseport_records_the_start_values_and_a_later_disconnect_restores_them(string? ownerAfterStop)
     {
         await using var rig = new CoordinatorRig();
         var checks = 0;
-        rig.PortOwner = () => ++checks == 1 ? "svchost (PID 900; службы: SharedAccess)" : "";
+        rig.PortOwner = () => ++checks == 1 ? "svchost (PID 900; службы: SharedAccess)" : ownerAfterStop;
 
         var response = await rig.Send("releaseport");
         var recorded = (await rig.State()).ServiceStartValuesBeforeStop;
@@ -291,6 +293,26 @@ public class CoordinatorCommandTests
         Assert.Equal(3, logs.Status.QueryCount);
         Assert.Empty((await rig.Send("logs")).Queries!);
     }
+
+    [Fact]
+    public async Task Queries_counted_during_a_connect_leave_it_connected()
+    {
+        await using var rig = new CoordinatorRig();
+        using var stop = new CancellationTokenSource();
+        var queries = Task.Run(() => { for (long id = 1; !stop.IsCancellationRequested; id++) rig.Proxy.Query(id); });
+        var states = new List<ConnectionState>();
+        for (var i = 0; i < 20; i++)
+        {
+            await rig.Send("connect", CoordinatorRig.Upstream);
+            await Task.Delay(2);
+            states.Add(rig.Coordinator.Status.State);
+            await rig.Send("disconnect");
+        }
+        stop.Cancel();
+        await queries;
+
+        Assert.All(states, state => Assert.Equal(ConnectionState.Connected, state));
+    }
 }
 
 [CollectionDefinition(nameof(DiagnosticWriterCurrent), DisableParallelization = true)]
@@ -342,6 +364,19 @@ public class ServiceRuleTests
         var first = new RotatingLog(temp.Path, "Other");
         await first.WriteAsync("Ошибка команды", new InvalidOperationException("сбой https://dns.example/dns-query"));
         Assert.EndsWith("Ошибка команды: InvalidOperationException: сбой [endpoint]", File.ReadAllText(Path.Combine(temp.Path, "Other.log")).TrimEnd());
+    }
+
+    [Fact]
+    public async Task The_watchdog_waits_for_a_running_parent_when_the_named_event_cannot_be_made()
+    {
+        // Named events are Windows-only, so here the watchdog runs without one.
+        using var parent = System.Diagnostics.Process.Start("sleep", "30");
+        var watchdog = Task.Run(() => DnsWatchdog.RunWatchdog(parent.Id));
+        var returnedWhileParentRan = await Task.WhenAny(watchdog, Task.Delay(2000)) == watchdog;
+        parent.Kill();
+        await watchdog.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.False(returnedWhileParentRan);
     }
 
     [Fact]
