@@ -17,10 +17,12 @@ public sealed unsafe partial class WfpPolicy : IProtectionFilter
  string _sid = "";
  public WfpPolicy(){_engine=Open(false);fixed(char* name="ZentaFen application protection"){var sub=new FWPM_SUBLAYER0{subLayerKey=SubLayer,flags=1,weight=0x7000};sub.displayData.name=name;var err=PInvoke.FwpmSubLayerAdd0(_engine,&sub,default);if(err!=0x80320009)Check(err);}}
  /// <summary>
- /// Each key is deleted before being re-added, so reinstalling replaces filters rather than
- /// duplicating them; all changes commit together or not at all.
+ /// The previous baseline's keys and each new key are deleted before the new filters are added, so
+ /// reinstalling, with other targets or another SID too, replaces filters rather than duplicating or
+ /// orphaning them; all changes commit together or not at all, and a failure keeps the previous
+ /// targets and SID.
  /// </summary>
- public void InstallBaseline(ProtectedTarget[] targets,string sid){Revoke();_targets=targets;_sid=sid;Transaction(_engine,()=>{foreach(var t in targets)foreach(var v6 in new[]{false,true}){var k=Key(t,v6);var del=PInvoke.FwpmFilterDeleteByKey0(_engine,&k);if(del!=0x80320003)Check(del);Add(_engine,t,v6,null,k);}});if(!VerifyBaseline())throw new InvalidOperationException("WFP baseline readback failed");}
+ public void InstallBaseline(ProtectedTarget[] targets,string sid){Revoke();var(oldTargets,oldSid)=(_targets,_sid);try{Transaction(_engine,()=>{foreach(var t in oldTargets)foreach(var v6 in new[]{false,true}){var k=Key(t,v6);var del=PInvoke.FwpmFilterDeleteByKey0(_engine,&k);if(del!=0x80320003)Check(del);}_targets=targets;_sid=sid;foreach(var t in targets)foreach(var v6 in new[]{false,true}){var k=Key(t,v6);var del=PInvoke.FwpmFilterDeleteByKey0(_engine,&k);if(del!=0x80320003)Check(del);Add(_engine,t,v6,null,k);}});}catch{(_targets,_sid)=(oldTargets,oldSid);throw;}if(!VerifyBaseline())throw new InvalidOperationException("WFP baseline readback failed");}
  /// <summary>
  /// Any mismatch in action, layer, persistence or conditions fails, with the app ID and user
  /// descriptor compared against freshly built values.
