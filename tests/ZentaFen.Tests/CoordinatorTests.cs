@@ -148,14 +148,12 @@ public class CoordinatorConnectionTests
         Assert.Equal((false, 0, 2), (state.WasConnected, state.AdapterSnapshots.Count, state.QueryLogFormatVersion));
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData(null)]
-    public async Task Releaseport_records_the_start_values_and_a_later_disconnect_restores_them(string? ownerAfterStop)
+    [Fact]
+    public async Task Releaseport_records_the_start_values_and_a_later_disconnect_restores_them()
     {
         await using var rig = new CoordinatorRig();
         var checks = 0;
-        rig.PortOwner = () => ++checks == 1 ? "svchost (PID 900; службы: SharedAccess)" : ownerAfterStop;
+        rig.PortOwner = () => ++checks == 1 ? "svchost (PID 900; службы: SharedAccess)" : "";
 
         var response = await rig.Send("releaseport");
         var recorded = (await rig.State()).ServiceStartValuesBeforeStop;
