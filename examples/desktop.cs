@@ -1,4 +1,4 @@
-#:project ../002_ZentaFenCore/ZentaFen.Core.csproj
+#:project ../ZentaFen.Core/ZentaFen.Core.csproj
 #:property PublishAot=false
 // How the desktop window uses the Core library: sign in by e-mail, refresh the account, then start
 // the connection through the service's pipe and show its state.
