@@ -45,30 +45,30 @@ public static partial class UpstreamParser
         }
 
         var hostText = value;
-        int? port2 = null;
+        int? givenPort = null;
         if (value.StartsWith('[')) {
             var close = value.IndexOf(']'); if (close < 0) throw new FormatException("Неверный IPv6-адрес");
             hostText = value.Substring(1, close - 1);
             if (close + 1 < value.Length) {
                 if (value[close + 1] != ':' || !int.TryParse(value[(close + 2)..], out var ipv6Port)) throw new FormatException("Неверный порт DNS");
-                port2 = ipv6Port;
+                givenPort = ipv6Port;
             }
         } else if (value.Count(c => c == ':') == 1) {
             var separator = value.LastIndexOf(':');
-            if (!int.TryParse(value[(separator + 1)..], out var portText)) throw new FormatException("Неверный порт DNS");
-            hostText = value[..separator]; port2 = portText;
+            if (!int.TryParse(value[(separator + 1)..], out var hostPort)) throw new FormatException("Неверный порт DNS");
+            hostText = value[..separator]; givenPort = hostPort;
         }
 
         ValidateHost(hostText);
-        if (port2 is { } configuredPort) ValidatePort(configuredPort);
+        if (givenPort is { } configuredPort) ValidatePort(configuredPort);
         var isIp = IPAddress.TryParse(hostText, out _);
-        var protocol2 = isIp ? DnsProtocol.PlainDns : DnsProtocol.DnsOverTls;
+        var resolvedProtocol = isIp ? DnsProtocol.PlainDns : DnsProtocol.DnsOverTls;
         // With no port given, an IP address becomes plain DNS on 53 and a hostname becomes DoT on
         // 853. An IP address given port 853 is DoT too.
-        var resolvedPort = port2 ?? (isIp ? 53 : 853);
-        if (isIp && port2 == 853) protocol2 = DnsProtocol.DnsOverTls;
-        var resolver = protocol2 == DnsProtocol.DnsOverTls ? $"tls://{FormatHost(hostText)}:{resolvedPort}" : $"{FormatHost(hostText)}:{resolvedPort}";
-        return new(input.Trim(), resolver, hostText, resolvedPort, protocol2, MaskHost(hostText));
+        var resolvedPort = givenPort ?? (isIp ? 53 : 853);
+        if (isIp && givenPort == 853) resolvedProtocol = DnsProtocol.DnsOverTls;
+        var resolver = resolvedProtocol == DnsProtocol.DnsOverTls ? $"tls://{FormatHost(hostText)}:{resolvedPort}" : $"{FormatHost(hostText)}:{resolvedPort}";
+        return new(input.Trim(), resolver, hostText, resolvedPort, resolvedProtocol, MaskHost(hostText));
     }
 
     private static void ValidateHost(string host)

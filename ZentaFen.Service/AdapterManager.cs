@@ -47,12 +47,12 @@ public async Task<string> GetListenAddressAsync(CancellationToken ct)
                 && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
                 && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel
                 && !IsExcludedAdapter(n.Name, n.Description)
-                && n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !g.Address.Equals(System.Net.IPAddress.Any)))
+                && n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any)))
             .OrderByDescending(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet
                 || n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211))
         {
             var ip = iface.GetIPProperties().UnicastAddresses
-                .FirstOrDefault(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
+                .FirstOrDefault(u => u.Address.AddressFamily == AddressFamily.InterNetwork
                     && !u.Address.ToString().StartsWith("169.254."))?.Address.ToString();
             if (!string.IsNullOrWhiteSpace(ip)) return ip;
         }
@@ -241,8 +241,7 @@ public async Task<string> GetListenAddressAsync(CancellationToken ct)
         try
         {
             // The call returns nonzero on success. Zero or an exception falls back to ipconfig.
-            var handle = DnsFlushResolverCache();
-            if (handle != 0) return;
+            if (DnsFlushResolverCache() != 0) return;
         }
         catch { /* fall through to process */ }
         // Fallback: ipconfig /flushdns.
@@ -520,7 +519,7 @@ public async Task<DnsAdapterVerification> VerifyManagedDnsAsync(
         return null;
     }
 
-    private static bool IsActiveVpnAdapter(string name, string desc, System.Net.NetworkInformation.NetworkInterface ni)
+    private static bool IsActiveVpnAdapter(string name, string desc, NetworkInterface ni)
     {
         var lowerName = name.ToLowerInvariant();
         var lowerDesc = desc.ToLowerInvariant();
@@ -556,11 +555,11 @@ public async Task<DnsAdapterVerification> VerifyManagedDnsAsync(
         // Проверяем что адаптер реально используется (есть IP и маршрут по умолчанию)
         var props = ni.GetIPProperties();
         bool hasIp = props.UnicastAddresses.Any(u =>
-            u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
+            u.Address.AddressFamily == AddressFamily.InterNetwork
             && !u.Address.ToString().StartsWith("169.254."));
         bool hasRoute = props.GatewayAddresses.Any(g =>
-            g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
-            && !g.Address.Equals(System.Net.IPAddress.Any));
+            g.Address.AddressFamily == AddressFamily.InterNetwork
+            && !g.Address.Equals(IPAddress.Any));
 
         // A non-link-local IPv4 address is always required. The default gateway is waived for
         // tunnel types and for the listed name markers.

@@ -193,11 +193,11 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
                     await UpdateSettingsAsync(request.Settings, ct);
                     return StatusResponse();
                 case "restoredns":
-                    var restoreFailed = 0;
+                    var restoreFailed = false;
                     // If the normal disconnect throws, the DHCP reset is used instead. Its own
                     // failure reaches the outer catch.
-                    try { await DisconnectAsync(ct); } catch { restoreFailed = 1; }
-                    if (restoreFailed == 1) await ForceDhcpResetAsync(ct);
+                    try { await DisconnectAsync(ct); } catch { restoreFailed = true; }
+                    if (restoreFailed) await ForceDhcpResetAsync(ct);
                     return StatusResponse();
                 case "heal_dns":
                     // Watchdog escalation: only acts while dnsproxy is not running.
@@ -424,13 +424,13 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
                     ? HealthCheckTimeout
                     : TimeSpan.FromSeconds(1);
                 var listenerProbe = ProbeListenersAsync(localDns, requiresIpv6, ct);
-                var newQueryProbe = ProbeDuringConnectionAsync(() => _probe.TestSystemResolverAsync(ct, listenerProbeTimeout));
-                await Task.WhenAll(listenerProbe, newQueryProbe);
+                var systemResolverProbe = ProbeDuringConnectionAsync(() => _probe.TestSystemResolverAsync(ct, listenerProbeTimeout));
+                await Task.WhenAll(listenerProbe, systemResolverProbe);
                 var listenerProbeLatency = await listenerProbe;
-                var newQueryLatency = await newQueryProbe;
+                var systemResolverLatency = await systemResolverProbe;
                 // The slower of the listener and system-resolver probes is reported, for example
                 // 12 ms and 40 ms give 40. Null if either probe gave no answer.
-                listenerProbeMs = listenerProbeLatency is { } firstLatency && newQueryLatency is { } secondLatency
+                listenerProbeMs = listenerProbeLatency is { } firstLatency && systemResolverLatency is { } secondLatency
                     ? Math.Max(firstLatency, secondLatency)
                     : null;
             }
@@ -614,7 +614,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
         {
             // With no link and poor-network disconnect off, the proxy and adapter settings stay as
             // they are until the network returns.
-            if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable() && !_persistent.Settings.DisconnectOnPoorNetwork)
+            if (!NetworkInterface.GetIsNetworkAvailable() && !_persistent.Settings.DisconnectOnPoorNetwork)
             {
                 SetDegraded("Нет сети — ожидаем восстановления");
                 return;
@@ -637,7 +637,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
                 finally { _gate.Release(); }
             }
         }
-        else if (System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable() && !string.IsNullOrWhiteSpace(_requestedUpstream ?? _persistent.LastUpstream))
+        else if (NetworkInterface.GetIsNetworkAvailable() && !string.IsNullOrWhiteSpace(_requestedUpstream ?? _persistent.LastUpstream))
         {
             await ConnectAsync(_requestedUpstream ?? _persistent.LastUpstream!, ct, recovering: true);
         }
@@ -892,7 +892,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
         try
         {
             if (!_persistent.WasConnected || !_wantConnection) return false;
-            if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
+            if (!NetworkInterface.GetIsNetworkAvailable())
                 return KeepWaitingForNetwork();
             var upstream = UpstreamParser.Parse(_persistent.LastUpstream!);
             var latest = await _adapters.CaptureActiveAsync(ct);
@@ -982,13 +982,13 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
             // Both listeners must prove their query path before traffic is attached; Max prevents
             // a healthy IPv4 listener from masking a stale/dead IPv6 one.
             var listenerProbe = ProbeListenersAsync(localDns, requiresIpv6, ct);
-            var newQueryProbe = ProbeDuringConnectionAsync(() => _probe.TestSystemResolverAsync(ct, probeTimeout));
-            await Task.WhenAll(listenerProbe, newQueryProbe);
+            var systemResolverProbe = ProbeDuringConnectionAsync(() => _probe.TestSystemResolverAsync(ct, probeTimeout));
+            await Task.WhenAll(listenerProbe, systemResolverProbe);
             var listenerProbeLatency = await listenerProbe;
-            var newQueryLatency = await newQueryProbe;
+            var systemResolverLatency = await systemResolverProbe;
             DiagnosticWriter.Current?.Record("network", "recovery_dns_verified",
                 $"adapters={refreshed.Count}; ipv6_adapters={refreshed.Count(x => x.RequiresIpv6Dns)}");
-            var probeLatency = listenerProbeLatency is { } firstRecoveryLatency && newQueryLatency is { } secondRecoveryLatency
+            var probeLatency = listenerProbeLatency is { } firstRecoveryLatency && systemResolverLatency is { } secondRecoveryLatency
                 ? Math.Max(firstRecoveryLatency, secondRecoveryLatency)
                 : (long?)null;
             _persistent.LocalDnsAddress = localDns;
@@ -1339,8 +1339,8 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
     /// <summary>
     /// Clears latency and error, keeping the query count and the last success time.
     /// </summary>
-    void SetStatus(ConnectionState state, string text, ParsedUpstream? u = null) =>
-        _status = new ServiceStatus(state, text, u?.MaskedDisplay, u?.Protocol, null, _status.QueryCount, _status.LastSuccess);
+    void SetStatus(ConnectionState state, string text, ParsedUpstream? upstream = null) =>
+        _status = new ServiceStatus(state, text, upstream?.MaskedDisplay, upstream?.Protocol, null, _status.QueryCount, _status.LastSuccess);
 
     /// <summary>
     /// The adapter DNS addresses, excluding loopback, that the proxy may use for its bootstrap
@@ -1460,7 +1460,7 @@ public sealed class ConnectionCoordinator : IAsyncDisposable
         System.Security.Authentication.AuthenticationException => "TLS-сертификат недействителен",
         TimeoutException te => te.Message,
         HttpRequestException => "DNS-сервер не отвечает: " + ex.Message,
-        System.Net.Sockets.SocketException => "DNS-сервер не отвечает",
+        SocketException => "DNS-сервер не отвечает",
         _ => ex.Message
     };
 

@@ -96,7 +96,7 @@ public static class NativeAdapterReads
                 // A prefix length of zero marks a default route; only rows of these two address
                 // families are accepted.
                 if (row.Destination.Length == 0 &&
-                    row.Destination.Address.Family is 0x0002 or 0x0017)
+                    row.Destination.Address.Family is (ushort)AddressFamily.InterNetwork or (ushort)AddressFamily.InterNetworkV6)
                     result.Add(checked((int)row.Index));
             }
             return result;
@@ -212,9 +212,9 @@ public static class NativeAdapterReads
 
     private static bool Matches(IEnumerable<IPAddress> servers, AddressFamily family, string target)
     {
-        var family4 = servers.Where(x => x.AddressFamily == family).ToArray();
+        var familyServers = servers.Where(x => x.AddressFamily == family).ToArray();
         // An unparsable target throws here, and TryVerify then returns null.
-        return family4.Length == 1 && family4[0].Equals(IPAddress.Parse(target));
+        return familyServers.Length == 1 && familyServers[0].Equals(IPAddress.Parse(target));
     }
 }
 
