@@ -1,8 +1,3 @@
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Http.Json;
-using System.Text.Json;
-
 namespace ZentaFen.Core;
 
 /// <summary>

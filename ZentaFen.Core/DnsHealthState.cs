@@ -1,6 +1,3 @@
-using System.Net.Security;
-using System.Net.Sockets;
-
 namespace ZentaFen.Core;
 
 /// <summary>

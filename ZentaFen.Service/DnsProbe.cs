@@ -22,7 +22,7 @@ public sealed class DnsProbe : IDnsProbe
     const string HealthDomain = "example.com";
     static readonly HttpClient Http = new();
 
-    public Task<long> TestLocalAsync(string host, CancellationToken ct, TimeSpan? timeoutDuration = null, string domain = "example.com") =>
+    public Task<long> TestLocalAsync(string host, CancellationToken ct, TimeSpan? timeoutDuration = null, string domain = HealthDomain) =>
         MeasureAsync(timeoutDuration, ct, token => QueryUdpAsync(new IPEndPoint(IPAddress.Parse(host), 53), domain, token));
 
     public Task<long> TestHealthAsync(string host, CancellationToken ct, TimeSpan? timeoutDuration = null) =>
