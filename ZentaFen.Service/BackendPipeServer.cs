@@ -13,19 +13,26 @@ public sealed class BackendPipeServer(ConnectionCoordinator coordinator)
 {
     public async Task RunAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        var pipe = Listen();
+        while (true)
         {
-            var pipe = new NamedPipeServerStream(BackendPipe.Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try { await pipe.WaitForConnectionAsync(ct); }
             catch (OperationCanceledException)
             {
                 await pipe.DisposeAsync();
                 break;
             }
-            _ = ServeAsync(pipe, ct);
+            // The next instance is made before this connection is served, so the pipe never goes
+            // away between two requests: where the last instance closes, the name goes with it and
+            // a client connecting just then is reset.
+            var connected = pipe;
+            pipe = Listen();
+            _ = ServeAsync(connected, ct);
         }
     }
+
+    static NamedPipeServerStream Listen() =>
+        new(BackendPipe.Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken ct)
     {
